@@ -4,6 +4,8 @@ using System.IO;
 
 internal class Program
 {
+    private static int Main(string[] args) => Forward(args);
+
     private static int Forward(string[] args)
     {
         string exePath = Environment.ProcessPath!;

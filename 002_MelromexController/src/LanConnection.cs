@@ -90,9 +90,9 @@ public sealed class LanConnection : IControllerLink, IDisposable
     }
 
     public Task SendJsonAsync(object message) =>
-        _channel.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), Protocol.JsonOptions));
+        _channel.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), Protocol.JsonOptions), false, default);
 
-    public Task SendBinaryAsync(byte[] data) => _channel.SendAsync(data, true);
+    public Task SendBinaryAsync(byte[] data) => _channel.SendAsync(data, true, default);
 
     /// <summary>Pumps incoming frames until the connection closes or cancels.</summary>
     public async Task ReceiveLoopAsync(CancellationToken ct = default)
@@ -106,10 +106,10 @@ public sealed class LanConnection : IControllerLink, IDisposable
                 // an error.
                 if (frame is null) break; // peer closed
 
-                if (frame.Value.binary) OnBinary?.Invoke(frame.Value.data);
+                if (frame.Value.Binary) OnBinary?.Invoke(frame.Value.Payload);
                 else
                 {
-                    var raw = Encoding.UTF8.GetString(frame.Value.data);
+                    var raw = Encoding.UTF8.GetString(frame.Value.Payload);
                     // The status is recorded before OnText fires, so a handler reading
                     // LastInputAvailable sees the value from this frame.
                     if (HostStatusReader.TryRead(raw, out var inputAvailable))

@@ -72,3 +72,17 @@ public record InputBlockRequest(
 {
     [JsonPropertyName("type")] public string Type => "input-block-request";
 }
+
+/// <summary>
+/// How a peer on the LAN can be reached directly: the port it listens on and the addresses it
+/// offers. Sent as the <c>lan</c> object of a registration, an advertisement or a ticket.
+/// </summary>
+public record LanHint(
+    [property: JsonPropertyName("port")] int Port,
+    [property: JsonPropertyName("addrs")] IReadOnlyList<string> Addrs);
+
+/// <summary>The serializer settings every JSON control message is written with.</summary>
+public static class Protocol
+{
+    public static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+}

@@ -22,7 +22,7 @@ public partial record SessionRequestInfo(long Id, string Kind, string Status, st
         // TryGetProperty, not GetProperty: GetProperty throws
         // KeyNotFoundException on a missing key.
         if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty("id", out var idElem)
-            || !idElem.TryGetInt64(out long id)) return null;
+            || idElem.ValueKind != JsonValueKind.Number || !idElem.TryGetInt64(out long id)) return null;
         // An absent or non-object device yields a default element, and Str then returns null for
         // its name.
         var device = Nested(e, "device");

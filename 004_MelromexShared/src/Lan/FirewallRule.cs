@@ -68,7 +68,7 @@ public static class FirewallRule
             if (p is null)
                 return false;
             // The cast lets foreach walk the COM rule collection through IEnumerable.
-            foreach (var rule in (System.Collections.IEnumerable)p.Rules)
+            foreach (dynamic rule in (System.Collections.IEnumerable)p.Rules)
             {
                 if (string.Equals((string)rule.Name, RuleName, StringComparison.OrdinalIgnoreCase))
                     return true;
