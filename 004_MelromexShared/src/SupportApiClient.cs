@@ -41,12 +41,16 @@ public sealed class SupportApiClient
     /// only honoured for password logins — an API key is what <i>starts</i> the unattended
     /// case, so making that key the thing that keeps it alive defeats it; see
     /// <c>IsLongLivedToken</c> in the server.</param>
+    /// <param name="allowAnyRole">Ask the server to take an account of any role, not only an
+    /// operator's; sent the same way as <paramref name="remember"/>.</param>
     public async Task<StaffLogin?> LoginAsync(string email, string password,
-        CancellationToken ct = default, bool remember = false)
+        CancellationToken ct = default, bool remember = false, bool allowAnyRole = false)
     {
-        // remember is sent only when true, so an ordinary login body holds just email and
-        // password.
-        object body = remember ? new { email, password, remember = true } : new { email, password };
+        // remember and allowAnyRole are sent only when true, so an ordinary login body holds just
+        // email and password.
+        var body = new Dictionary<string, object> { ["email"] = email, ["password"] = password };
+        if (remember) body["remember"] = true;
+        if (allowAnyRole) body["allowAnyRole"] = true;
         // Login goes out without Authed, so no earlier bearer token rides along.
         using var resp = await _http.PostAsJsonAsync(_base + "/api/auth/login", body, ct);
         if (!resp.IsSuccessStatusCode) return null;

@@ -1,0 +1,18 @@
+using Melromex.StandIn;
+
+namespace Melromex.Tests;
+
+/// <summary>Starts the server stand-in on 127.0.0.1 with the shipped seed, on free ports.</summary>
+static class Servers
+{
+    public static Task<StandIn.StandIn> StartAsync(int? lanPort = null, string? packages = null) =>
+        StandIn.StandIn.StartAsync(new StandInOptions
+        {
+            Port = 0, HttpsPort = 0, LanPort = lanPort,
+            PackagesDir = packages ?? Directory.CreateTempSubdirectory("packages-").FullName,
+            CertPath = Path.Combine(Directory.CreateTempSubdirectory("cert-").FullName, "standin.pem"),
+        });
+
+    public const string Rina = "rina@melromex.test", RinaPassword = "rina-pass-1";
+    public const string Budi = "budi@melromex.test", BudiPassword = "budi-pass-1";
+}
