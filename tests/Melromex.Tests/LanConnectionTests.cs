@@ -10,10 +10,10 @@ namespace Melromex.Tests;
 /// <summary>The controller's direct link against the project's own LAN handshake on 127.0.0.1.</summary>
 public class LanConnectionTests
 {
-    static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+    internal static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
 
     /// <summary>Accepts one connection and runs <paramref name="serve"/> on it.</summary>
-    static (int Port, Task<SecureChannel?> Channel) Listen(Func<Stream, CancellationToken, Task<SecureChannel?>> serve)
+    internal static (int Port, Task<SecureChannel?> Channel) Listen(Func<Stream, CancellationToken, Task<SecureChannel?>> serve)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -16,9 +16,9 @@ public static class SessionRequestRows
         Id: q.Id,
         Title: Title(q),
         Meta: Meta(q),
-        IsTraining: q.Kind == "training",
-        IsClaimed: q.Status == "claimed",
-        Source: q);
+        Training: q.Kind == "training",
+        Claimed: q.Status == "claimed",
+        Request: q);
 
     /// <summary>Newest-first open rows; a closed request is a ticket nobody's holding.</summary>
     public static List<SessionRequestRow> ToRows(IEnumerable<SessionRequestInfo> list) =>
@@ -69,7 +69,7 @@ public static class SessionRequestRows
         // A reply that says ok but carries no request is treated as a failure, so every non-fail
         // plan has a request behind it.
         if (!claim.Ok || claim.Request is not { } q)
-            return new ConnectPlan(ConnectRoute.Fail, null, null, null, "", ClaimError(claim));
+            return new ConnectPlan(ConnectRoute.Impossible, null, null, null, "", ClaimError(claim));
 
         var title = Title(q);
         // An enrolled device id wins over any host id, so a request carrying both always routes by
@@ -81,15 +81,15 @@ public static class SessionRequestRows
         // enroll and relay — the one case that still needs a paste-in password.
         var digits = new string((q.HostId ?? "").Where(char.IsDigit).ToArray());
         if (digits.Length == 0)
-            return new ConnectPlan(ConnectRoute.Fail, null, null, null, title,
+            return new ConnectPlan(ConnectRoute.Impossible, null, null, null, title,
                 "Permintaan ini tidak menyebut komputer mana pun.");
         // Without a join token the plan still carries the digits, so the error can point staff to
         // the Host ID tab with the client's password.
         if (string.IsNullOrEmpty(claim.JoinToken))
-            return new ConnectPlan(ConnectRoute.Fail, null, digits, null, title,
+            return new ConnectPlan(ConnectRoute.Impossible, null, digits, null, title,
                 "Server tidak memberi token sambung untuk host ini. " +
                 "Sambungkan lewat tab Host ID dengan kata sandi dari klien.");
-        return new ConnectPlan(ConnectRoute.HostId, null, digits, claim.JoinToken, title, null);
+        return new ConnectPlan(ConnectRoute.Classic, null, digits, claim.JoinToken, title, null);
     }
 
     public static string ClaimError(SessionRequestClaim claim)
