@@ -33,9 +33,7 @@ public class ForwarderTests
 
         Assert.Equal(0, Run(dir, "--connect", "123 456 789", "a \"quoted\" word"));
 
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while ((!File.Exists(seen) || File.ReadAllText(seen).Split('\n').Length < 4) && DateTime.UtcNow < deadline)
-            Thread.Sleep(50);
+        UpdatePrograms.WaitFor(() => File.Exists(seen) && File.ReadAllText(seen).Split('\n').Length >= 4, 10);
         Assert.Equal(new[] { "[--connect]", "[123 456 789]", "[a \"quoted\" word]" },
             File.ReadAllLines(seen));
     }

@@ -8,17 +8,6 @@ namespace Melromex.Tests;
 /// <summary>The checks an update passes before anything of it is applied.</summary>
 public class UpdateLibraryTests
 {
-    static string NewFolder(params (string Name, string Text)[] files)
-    {
-        var dir = Directory.CreateTempSubdirectory("pkg-").FullName;
-        foreach (var (name, text) in files)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, name))!);
-            File.WriteAllText(Path.Combine(dir, name), text);
-        }
-        return dir;
-    }
-
     [Fact]
     public void SignedFolderVerifiesAndAnyChangeIsRefused()
     {
@@ -26,7 +15,7 @@ public class UpdateLibraryTests
         var spki = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
         string Signed()
         {
-            var d = NewFolder(("App.dll", "v2"), ("lib/x.dat", "data"));
+            var d = UpdatePrograms.Folder(("App.dll", "v2"), ("lib/x.dat", "data"));
             SignatureVerifier.Sign(d, key);
             return d;
         }
@@ -46,14 +35,14 @@ public class UpdateLibraryTests
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         Assert.Contains("signature is invalid", Assert.Throws<InvalidOperationException>(() =>
             SignatureVerifier.Verify(Signed(), Convert.ToBase64String(other.ExportSubjectPublicKeyInfo()))).Message);
-        var unsigned = NewFolder(("App.dll", "v2"));
+        var unsigned = UpdatePrograms.Folder(("App.dll", "v2"));
         Assert.Throws<InvalidOperationException>(() => SignatureVerifier.Verify(unsigned, spki));
     }
 
     [Fact]
     public void ChecksumGuardsThePackageAndExtractionStagesIt()
     {
-        var src = NewFolder(("App.dll", "v2"), ("sub/readme.txt", "hi"));
+        var src = UpdatePrograms.Folder(("App.dll", "v2"), ("sub/readme.txt", "hi"));
         var zip = Path.Combine(Path.GetTempPath(), $"pkg-{Guid.NewGuid():N}.zip");
         ZipFile.CreateFromDirectory(src, zip);
         var sha = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zip)));
@@ -80,14 +69,14 @@ public class UpdateLibraryTests
     [Fact]
     public void WritableFolderIsSeenAsSuch()
     {
-        Assert.True(UpdateApplyPlan.CanWriteTo(NewFolder()));
-        Assert.False(UpdateApplyPlan.CanWriteTo(Path.Combine(NewFolder(), "missing")));
+        Assert.True(UpdateApplyPlan.CanWriteTo(UpdatePrograms.Folder()));
+        Assert.False(UpdateApplyPlan.CanWriteTo(Path.Combine(UpdatePrograms.Folder(), "missing")));
     }
 
     [Fact]
     public void OnlyStaleStagingFoldersAreCleaned()
     {
-        var temp = NewFolder();
+        var temp = UpdatePrograms.Folder();
         var now = DateTime.UtcNow;
         var stale = Directory.CreateDirectory(Path.Combine(temp, UpdateStaging.Prefix + "old")).FullName;
         File.WriteAllText(Path.Combine(stale, "f"), "");
