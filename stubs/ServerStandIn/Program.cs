@@ -5,5 +5,6 @@ using Melromex.StandIn;
 var options = StandInOptions.Parse(args);
 await using var standIn = await StandIn.StartAsync(options);
 Console.WriteLine($"stand-in ready: http={standIn.HttpUrl} https={standIn.HttpsUrl} " +
-                  $"lan={standIn.LanPort?.ToString() ?? "off"} cert={standIn.CertPath}");
+                  $"lan={standIn.LanPort?.ToString() ?? "off"} lan-host={standIn.LanHostPort?.ToString() ?? "off"} " +
+                  $"cert={standIn.CertPath}");
 await standIn.App.WaitForShutdownAsync();

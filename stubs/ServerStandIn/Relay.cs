@@ -1,6 +1,6 @@
 // Stand-in, not the product's relay: takes the controller's connect on a WebSocket, refuses or
-// answers "connected", then plays the remote host plainly (a blank placeholder frame, a host-status,
-// and LAN tickets for an optional listener of the project's own LanHandshake on 127.0.0.1).
+// answers "connected", then plays the remote host plainly (HostPlay), and hands out LAN tickets for
+// an optional listener of the project's own LanHandshake, bound and advertised as a host does.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -39,18 +39,18 @@ public static class RelayRoutes
             }
             try
             {
-                await SendText(ws, JsonSerializer.Serialize(new { type = "connected", hostId,
-                    lan = lan is null ? null : new LanHint(lan.Port, ["127.0.0.1"]) }, Protocol.JsonOptions));
-                await SendFrame(ws);
-                await SendText(ws, HostStatusJson);
+                await SendText(ws, JsonSerializer.Serialize(new { type = "connected", hostId, lan = lan?.Hint },
+                    Protocol.JsonOptions));
+                var training = new TrainingState();
+                var host = new HostPlay(training, text => SendText(ws, text), () => SendFrame(ws));
+                await host.StartAsync();
                 while (await ReceiveText(ws, c.RequestAborted) is { } text)
                 {
-                    var type = TypeOf(text);
-                    if (type == "frame-request") await SendFrame(ws);
-                    else if (type == "lan-ticket-request")
+                    if (await host.HandleAsync(text)) continue;
+                    if (TypeOf(text) == "lan-ticket-request")
                         await SendText(ws, lan is null
                             ? JsonSerializer.Serialize(new { type = "lan-ticket-refused" })
-                            : lan.Issue());
+                            : lan.Issue(training));
                 }
             }
             catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
@@ -128,48 +128,64 @@ public static class RelayRoutes
 }
 
 /// <summary>
-/// A LAN listener of the project's own handshake on 127.0.0.1: each ticket the relay issues opens
-/// one encrypted session, on which it plays the host as the relay does.
+/// A LAN listener of the project's own handshake, bound as a host binds: on this machine's private
+/// addresses and on 127.0.0.1, the same port on each. It takes either the tickets the relay issues
+/// or one seeded host's password, and plays the host on each session it opens.
 /// </summary>
 public sealed class LanHostListener : IDisposable
 {
-    private readonly TcpListener _listener;
-    private readonly ConcurrentDictionary<string, (byte[] Salt, byte[] Verifier)> _tickets = new();
+    private readonly List<TcpListener> _listeners = [];
+    private readonly ConcurrentDictionary<string, (byte[] Salt, byte[] Verifier, TrainingState Training)> _tickets = new();
+    /// <summary>The password's salt and verifier; null for a ticket listener.</summary>
+    private readonly (byte[] Salt, byte[] Verifier)? _password;
     private readonly CancellationTokenSource _life = new();
     public int Port { get; }
+    /// <summary>The port and the addresses a host advertises: its advertisable ones, else 127.0.0.1.</summary>
+    public LanHint Hint { get; }
 
-    private LanHostListener(TcpListener listener)
+    private LanHostListener(int port, IReadOnlyList<IPAddress>? addresses, (byte[], byte[])? password)
     {
-        _listener = listener;
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        _password = password;
+        var mine = addresses ?? LanEndpoint.BindableAddresses();
+        var first = new TcpListener(IPAddress.Loopback, port);
+        first.Start();
+        _listeners.Add(first);
+        Port = ((IPEndPoint)first.LocalEndpoint).Port;
+        foreach (var address in mine.Where(a => !IPAddress.IsLoopback(a)))
+        {
+            var l = new TcpListener(address, Port);
+            try { l.Start(); _listeners.Add(l); }
+            catch (SocketException) { }
+        }
+        var advertised = mine.Where(LanEndpoint.IsAdvertisable).Select(a => a.ToString()).ToList();
+        Hint = new LanHint(Port, advertised.Count > 0 ? advertised : ["127.0.0.1"]);
+        foreach (var l in _listeners) _ = AcceptLoop(l);
     }
 
-    public static LanHostListener Start(int port)
-    {
-        var l = new TcpListener(IPAddress.Loopback, port);
-        l.Start();
-        var host = new LanHostListener(l);
-        _ = host.AcceptLoop();
-        return host;
-    }
+    /// <summary>A listener for the relay's tickets; <paramref name="addresses"/> null = this machine's.</summary>
+    public static LanHostListener Start(int port, IReadOnlyList<IPAddress>? addresses = null) => new(port, addresses, null);
 
-    /// <summary>A fresh one-use ticket, as the relay's <c>lan-ticket</c> message.</summary>
-    public string Issue()
+    /// <summary>A host on the LAN that takes its own password, as the Host ID tab dials it.</summary>
+    public static LanHostListener ForPassword(int port, string password, IReadOnlyList<IPAddress>? addresses = null) =>
+        new(port, addresses, SrpAuth.CreateVerifier(password));
+
+    /// <summary>A fresh one-use ticket, as the relay's <c>lan-ticket</c> message; its LAN session goes on with the relay session's training.</summary>
+    public string Issue(TrainingState training)
     {
         var id = ApiState.NewSecret();
         var secret = ApiState.NewSecret();
-        _tickets[id] = SrpAuth.CreateVerifier(secret);
-        return JsonSerializer.Serialize(new { type = "lan-ticket", ticketId = id, secret,
-            lan = new LanHint(Port, ["127.0.0.1"]) }, Protocol.JsonOptions);
+        var (salt, verifier) = SrpAuth.CreateVerifier(secret);
+        _tickets[id] = (salt, verifier, training);
+        return JsonSerializer.Serialize(new { type = "lan-ticket", ticketId = id, secret, lan = Hint }, Protocol.JsonOptions);
     }
 
-    private async Task AcceptLoop()
+    private async Task AcceptLoop(TcpListener listener)
     {
         try
         {
             while (true)
             {
-                var tcp = await _listener.AcceptTcpClientAsync(_life.Token);
+                var tcp = await listener.AcceptTcpClientAsync(_life.Token);
                 _ = Serve(tcp);
             }
         }
@@ -181,17 +197,21 @@ public sealed class LanHostListener : IDisposable
         using var _ = tcp;
         try
         {
-            var won = await LanHandshake.TicketServerAsync<string>(tcp.GetStream(),
-                id => _tickets.TryRemove(id, out var t) ? (t.Salt, t.Verifier, id) : null, _life.Token);
-            if (won is not { Channel: var channel }) return;
+            SecureChannel? channel;
+            TrainingState training = new();
+            if (_password is { } p)
+                channel = await LanHandshake.ServerAsync(tcp.GetStream(), p.Salt, p.Verifier, _life.Token);
+            else if (await LanHandshake.TicketServerAsync<TrainingState>(tcp.GetStream(),
+                         id => _tickets.TryRemove(id, out var t) ? (t.Salt, t.Verifier, t.Training) : null, _life.Token) is { } won)
+                (channel, training) = won;
+            else return;
+            if (channel is null) return;
             using var __ = channel;
-            await channel.SendAsync(RelayRoutes.BlankFrame, true, _life.Token);
-            await channel.SendAsync(Encoding.UTF8.GetBytes(RelayRoutes.HostStatusJson), false, _life.Token);
+            var host = new HostPlay(training, text => channel.SendAsync(Encoding.UTF8.GetBytes(text), false, _life.Token),
+                () => channel.SendAsync(RelayRoutes.BlankFrame, true, _life.Token));
+            await host.StartAsync();
             while (await channel.ReceiveAsync(_life.Token) is { } frame)
-            {
-                if (!frame.Binary && Encoding.UTF8.GetString(frame.Payload).Contains("\"frame-request\""))
-                    await channel.SendAsync(RelayRoutes.BlankFrame, true, _life.Token);
-            }
+                if (!frame.Binary) await host.HandleAsync(Encoding.UTF8.GetString(frame.Payload));
         }
         catch (Exception e) when (e is OperationCanceledException or IOException or System.Security.Cryptography.CryptographicException) { }
     }
@@ -199,6 +219,6 @@ public sealed class LanHostListener : IDisposable
     public void Dispose()
     {
         _life.Cancel();
-        _listener.Stop();
+        foreach (var l in _listeners) l.Stop();
     }
 }

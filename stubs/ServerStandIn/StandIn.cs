@@ -4,6 +4,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using Melromex.Shared.Lan;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -24,8 +25,17 @@ public sealed record StandInOptions
     public string PackagesDir { get; init; } = "packages";
     /// <summary>Where the https certificate is written as PEM.</summary>
     public string CertPath { get; init; } = Path.Combine(Path.GetTempPath(), "melromex-standin-cert.pem");
-    /// <summary>Port of a LAN ticket listener on 127.0.0.1 (0 = any free one); null = no listener.</summary>
+    /// <summary>Port of a LAN ticket listener (0 = any free one); null = no listener.</summary>
     public int? LanPort { get; init; }
+    /// <summary>A seeded host that also answers on the LAN with its password; null = none.</summary>
+    public string? LanHostId { get; init; }
+    /// <summary>Port of that host on the LAN.</summary>
+    public int LanHostPort { get; init; } = LanEndpoint.DefaultPort;
+    /// <summary>
+    /// Addresses the LAN listeners bind besides 127.0.0.1 and advertise where they may; null = this
+    /// machine's private ones, as a host binds.
+    /// </summary>
+    public IReadOnlyList<IPAddress>? LanAddresses { get; init; }
 
     public static StandInOptions Parse(string[] args)
     {
@@ -41,6 +51,8 @@ public sealed record StandInOptions
                 "--packages" => o with { PackagesDir = v },
                 "--cert-out" => o with { CertPath = v },
                 "--lan-port" => o with { LanPort = int.Parse(v) },
+                "--lan-host" => o with { LanHostId = v },
+                "--lan-host-port" => o with { LanHostPort = int.Parse(v) },
                 _ => throw new ArgumentException("unknown option " + args[i]),
             };
         }
@@ -56,7 +68,8 @@ public sealed class StandIn : IAsyncDisposable
     public required string HttpsUrl { get; init; }
     public required string CertPath { get; init; }
     public int? LanPort { get; init; }
-    private LanHostListener? _lan;
+    public int? LanHostPort { get; init; }
+    private LanHostListener? _lan, _lanHost;
 
     public static async Task<StandIn> StartAsync(StandInOptions o)
     {
@@ -72,7 +85,11 @@ public sealed class StandIn : IAsyncDisposable
         var app = builder.Build();
         app.UseWebSockets();
 
-        LanHostListener? lan = o.LanPort is { } lanPort ? LanHostListener.Start(lanPort) : null;
+        LanHostListener? lan = o.LanPort is { } lanPort ? LanHostListener.Start(lanPort, o.LanAddresses) : null;
+        LanHostListener? lanHost = o.LanHostId is { } hostId
+            ? LanHostListener.ForPassword(o.LanHostPort, state.HostPassword(hostId)
+                ?? throw new ArgumentException("no seeded host " + hostId), o.LanAddresses)
+            : null;
         ApiRoutes.Map(app, state);
         RelayRoutes.Map(app, state, lan);
         UpdateRoutes.Map(app, o.PackagesDir);
@@ -82,6 +99,7 @@ public sealed class StandIn : IAsyncDisposable
         return new StandIn
         {
             App = app, State = state, CertPath = o.CertPath, LanPort = lan?.Port, _lan = lan,
+            LanHostPort = lanHost?.Port, _lanHost = lanHost,
             HttpUrl = urls.First(u => u.StartsWith("http:")),
             HttpsUrl = urls.First(u => u.StartsWith("https:")),
         };
@@ -106,6 +124,7 @@ public sealed class StandIn : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _lan?.Dispose();
+        _lanHost?.Dispose();
         await App.StopAsync();
         await App.DisposeAsync();
     }

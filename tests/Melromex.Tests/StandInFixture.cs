@@ -8,7 +8,8 @@ static class Servers
     public static Task<StandIn.StandIn> StartAsync(int? lanPort = null, string? packages = null) =>
         StandIn.StandIn.StartAsync(new StandInOptions
         {
-            Port = 0, HttpsPort = 0, LanPort = lanPort,
+            // The LAN listeners bind 127.0.0.1 alone: tests serve on no other address.
+            Port = 0, HttpsPort = 0, LanPort = lanPort, LanAddresses = [],
             PackagesDir = packages ?? Directory.CreateTempSubdirectory("packages-").FullName,
             CertPath = Path.Combine(Directory.CreateTempSubdirectory("cert-").FullName, "standin.pem"),
         });
