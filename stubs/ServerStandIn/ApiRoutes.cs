@@ -8,6 +8,10 @@ namespace Melromex.StandIn;
 
 public static class ApiRoutes
 {
+    /// <summary>A string member of a JSON object; null when it is missing or not a string.</summary>
+    internal static string? Str(JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
     public static void Map(WebApplication app, ApiState s)
     {
         Staff? Caller(HttpContext c)
@@ -21,8 +25,6 @@ public static class ApiRoutes
         IResult Locked(Func<IResult> f) { lock (s.Gate) return f(); }
         static IResult Error(int status, string error, object? more = null) =>
             Results.Json(more ?? new { error }, statusCode: status);
-        static string? Str(JsonElement e, string name) =>
-            e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
         static bool Flag(JsonElement e, string name) =>
             e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
         string AvatarUrl(Staff who) => $"/api/auth/me/avatar?v={who.AvatarVersion}";

@@ -5,6 +5,7 @@
 // sends no trainee speech and no voice clips.
 using System.Text.Json;
 using Melromex.Shared;
+using static Melromex.StandIn.ApiRoutes;
 
 namespace Melromex.StandIn;
 
@@ -120,9 +121,6 @@ public sealed class HostPlay(TrainingState training, Func<string, Task> sendText
         training.Events.Add(e);
         await sendText(JsonSerializer.Serialize(new { type = "training.event", e.Kind, e.Seq, e.Ts, e.Data }, Protocol.JsonOptions));
     }
-
-    static string? Str(JsonElement o, string name) =>
-        o.ValueKind == JsonValueKind.Object && o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     static long? Long(JsonElement o, string name) =>
         o.ValueKind == JsonValueKind.Object && o.TryGetProperty(name, out var v)
