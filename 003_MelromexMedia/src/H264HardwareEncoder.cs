@@ -585,9 +585,9 @@ public sealed class H264HardwareEncoder : IDisposable
             if (hr == MF.MF_E_TRANSFORM_STREAM_CHANGE)
             {
                 // After a stream change the new type is committed and this attempt reports no
-                // output, so the sync loop stops until the next frame.
-                RenegotiateOutput();
-                return false;
+                // output; once the type is taken the sync loop drains again, else the held output
+                // would keep refusing every later frame.
+                return RenegotiateOutput();
             }
             if (hr != MF.S_OK)
                 return false;
@@ -680,14 +680,14 @@ public sealed class H264HardwareEncoder : IDisposable
         }
     }
 
-    private void RenegotiateOutput()
+    private bool RenegotiateOutput()
     {
         if (_transform.GetOutputAvailableType(_outputStreamId, 0, out var type) != 0 || type is null)
-            return;
+            return false;
         try
         {
-            // The first available type is taken; the result is ignored.
-            _transform.SetOutputType(_outputStreamId, type, 0);
+            // The first available type is taken; true when the transform accepts it.
+            return _transform.SetOutputType(_outputStreamId, type, 0) == MF.S_OK;
         }
         finally
         {
