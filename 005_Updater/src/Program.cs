@@ -5,8 +5,9 @@ using System.Runtime.InteropServices;
 namespace Updater;
 
 /// <summary>
-/// Entry point of the update helper. Exit codes: 0 applied, 1 fatal error or bad arguments, 2
-/// relaunch failed, 3 aborted before copying because files stayed locked, 4 copy rolled back.
+/// Entry point of the update helper. Exit codes: 0 applied, 1 fatal error or bad arguments (a
+/// failed copy whose restore failed too among them), 2 relaunch failed, 3 aborted before copying
+/// because files stayed locked, 4 copy rolled back.
 /// </summary>
 internal class Program
 {
@@ -123,16 +124,17 @@ internal class Program
 
                 // Nothing has been copied yet, so the app folder still holds the previous version.
                 Log("[Updater] Nothing was changed. The app is still on its previous version.");
-                // The app is relaunched before the dialog, because MessageBox blocks until the
-                // user dismisses it.
-                TryRelaunch(appExePath, appDir);
-
-                // Name whoever is actually holding the folder, when we can find them.
+                // Name whoever is actually holding the folder, when we can find them; looked up
+                // before the relaunch, so the app just started is not named among them.
                 var holders = DescribeHolders(appDir);
                 if (holders.Count > 0)
                     Log("[Updater] Still running from the app folder: " + string.Join(", ", holders));
                 else
                     Log("[Updater] No process was found running from the app folder.");
+
+                // The app is relaunched before the dialog, because MessageBox blocks until the
+                // user dismisses it.
+                TryRelaunch(appExePath, appDir);
 
                 string nl = Environment.NewLine;
                 string holderLine = holders.Count > 0

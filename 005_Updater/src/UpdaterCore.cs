@@ -37,7 +37,9 @@ public static class UpdaterCore
                 // Best-effort only.
             }
         }
-        catch (Exception e)
+        // A copy whose restore failed too (the AggregateException of CopyWithRollback) is no
+        // rollback: it goes up as a fatal error, after the launch below.
+        catch (Exception e) when (e is not AggregateException)
         {
             outcome = UpdateOutcome.RolledBack;
             log?.Invoke("[Updater] update failed, rolled back to the installed version: " + e.Message);
@@ -67,6 +69,8 @@ public static class UpdaterCore
         // Only files that get overwritten are backed up; files that exist only in the
         // target are never touched.
         var backedUp = new List<(string backup, string protectedFile)>();
+        // Restores that failed; their backups are kept, and the copy is not reported as rolled back.
+        var unrestored = new List<Exception>();
         try
         {
             // The file list is taken once up front; files added to staging during the copy are not
@@ -119,16 +123,25 @@ public static class UpdaterCore
                 log?.Invoke("  Copied: " + rel);
             }
         }
-        catch
+        catch (Exception copyError)
         {
             // Failure recovery: put back every file that was overwritten.
             log?.Invoke($"[Updater] copy failed; restoring {backedUp.Count} file(s)");
             foreach (var (backup, protectedFile) in backedUp)
             {
-                // Restore is best-effort per file; one failure does not stop the remaining
-                // restores.
-                try { File.Copy(backup, protectedFile, overwrite: true); } catch { }
+                // A restore waits out a lock as the copy does; one failure does not stop the
+                // remaining restores.
+                try { Retry(() => File.Copy(backup, protectedFile, overwrite: true)); }
+                catch (Exception e)
+                {
+                    log?.Invoke($"[Updater] could not restore {protectedFile}; its previous version stays at {backup}");
+                    unrestored.Add(e);
+                }
             }
+            if (unrestored.Count > 0)
+                throw new AggregateException(
+                    $"copy failed and {unrestored.Count} file(s) could not be restored; their previous versions stay in {backupDir}",
+                    unrestored.Prepend(copyError));
             // Rethrowing lets Apply report RolledBack while keeping the original exception
             // message.
             throw; // Still reported upward, but the folder is no longer left mixed.
@@ -138,8 +151,8 @@ public static class UpdaterCore
             try
             {
                 // Runs on success and failure alike, after any restore has finished reading the
-                // backups.
-                if (Directory.Exists(backupDir))
+                // backups; the backups of files left unrestored are kept.
+                if (unrestored.Count == 0 && Directory.Exists(backupDir))
                     Directory.Delete(backupDir, recursive: true);
             }
             catch { }

@@ -138,8 +138,8 @@ public class UpdaterAppliesTests
 
 public class UpdaterRollbackTests
 {
-    [Fact]
-    public void FailedCopyRestoresTheOverwrittenFiles()
+    /// <summary>An app holding a.txt "old" and a staged a.txt "new" whose copy then fails.</summary>
+    static (string App, string Staging) FailingUpdate()
     {
         var app = UpdatePrograms.AppFolder();
         File.WriteAllText(Path.Combine(app, "a.txt"), "old");
@@ -147,12 +147,40 @@ public class UpdaterRollbackTests
         // A staged entry that cannot be read: copied after a.txt, it fails the copy.
         Directory.CreateDirectory(Path.Combine(staging, "z"));
         File.CreateSymbolicLink(Path.Combine(staging, "z", "gone.dll"), "/nonexistent/gone.dll");
+        return (app, staging);
+    }
+
+    [Fact]
+    public void FailedCopyRestoresTheOverwrittenFiles()
+    {
+        var (app, staging) = FailingUpdate();
         var (exit, output, _) = UpdatePrograms.Run(Path.Combine(app, "Updater.exe"), null,
             UpdatePrograms.DeadPid().ToString(), staging, UpdatePrograms.ScriptApp(app));
         Assert.True(exit == 4, output);
         Assert.Contains("Copied: a.txt", output);
         Assert.Equal("old", File.ReadAllText(Path.Combine(app, "a.txt")));
         Assert.True(Directory.Exists(staging));
+        UpdatePrograms.WaitFor(() => File.Exists(Path.Combine(app, "ran.txt")));
+    }
+
+    [Fact]
+    public void FileThatStaysLockedKeepsItsBackupAndIsNoRollback()
+    {
+        var (app, staging) = FailingUpdate();
+        var temp = Directory.CreateTempSubdirectory("tmp-").FullName;
+        var a = Path.Combine(app, "a.txt");
+        var run = Task.Run(() => UpdatePrograms.Run(Path.Combine(app, "Updater.exe"),
+            new Dictionary<string, string> { ["TMPDIR"] = temp },
+            UpdatePrograms.DeadPid().ToString(), staging, UpdatePrograms.ScriptApp(app)));
+        // Once a.txt is overwritten, it is held while the copy fails, so its restore cannot write it.
+        UpdatePrograms.WaitFor(() => File.ReadAllText(a) == "new");
+        int exit;
+        string output;
+        using (new FileStream(a, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            (exit, output, _) = run.Result;
+        Assert.True(exit == 1, output);
+        Assert.Contains("could not restore " + a, output);
+        Assert.Equal("old", File.ReadAllText(Directory.GetFiles(temp, "a.txt", SearchOption.AllDirectories).Single()));
         UpdatePrograms.WaitFor(() => File.Exists(Path.Combine(app, "ran.txt")));
     }
 }
