@@ -70,7 +70,7 @@ public sealed class LanPathLink : IControllerLink, IDisposable
         get
         {
             // Whichever path is current answers. It is null only if that path itself reports null.
-            lock (_gate) return _lan?.LastInputAvailable ?? _relay.LastInputAvailable;
+            lock (_gate) return _lan != null ? _lan.LastInputAvailable : _relay.LastInputAvailable;
         }
     }
 

@@ -469,6 +469,8 @@ public sealed class OperatorState
         if (Staff is not null) Staff = Staff with { AvatarUrl = avatarUrl };
         // Shown as stored — a host decodes the same JPEG the server holds.
         var fetched = await api.AvatarAsync(avatarUrl, CancellationToken.None);
+        // The session changed while the stored copy downloaded; it is not shown for the next one.
+        if (!ReferenceEquals(api, Api)) return false;
         // Falls back to the picked bytes when the download of the stored copy fails.
         Avatar = fetched ?? image;
         AccountChanged?.Invoke();
@@ -526,6 +528,13 @@ public sealed class OperatorState
         // The old key no longer matches the password, so the account's sealed entries are
         // re-pushed under this one.
         var key = await Task.Run(() => AccountCipher.DeriveKey(email, next));
+        // Signed out, or another signed in, while the re-login or the key ran: that session is
+        // gone, so the new login is ended on the server and nothing is set or pushed under it.
+        if (!ReferenceEquals(api, Api))
+        {
+            await api.LogoutAsync(CancellationToken.None);
+            return new(true, false, "Password changed. Sign in again with the new one.");
+        }
         _accountKey = key;
         Staff = login;
         Persist();

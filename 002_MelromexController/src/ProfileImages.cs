@@ -102,8 +102,10 @@ public static class ProfileImages
             // upright by construction, so "no angle" is the right answer for it.
             if (source is not BitmapFrame frame) return 0;
             if (frame.Metadata is not BitmapMetadata metadata) return 0;
-            // Tag 274 is the orientation value; a missing or non-ushort value counts as upright.
-            return metadata.GetQuery("/app1/ifd/{ushort=274}") is ushort orientation
+            // Tag 274 is the orientation value, in a JPEG's APP1 block or a TIFF's own IFD; a
+            // missing or non-ushort value counts as upright.
+            var query = metadata.Format == "tiff" ? "/ifd/{ushort=274}" : "/app1/ifd/{ushort=274}";
+            return metadata.GetQuery(query) is ushort orientation
                 ? orientation switch { 3 => 180, 6 => 90, 8 => 270, _ => 0 }
                 : 0;
         }

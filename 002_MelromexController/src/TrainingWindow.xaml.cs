@@ -287,7 +287,7 @@ public partial class TrainingWindow : Window
         var mode = ModeSwitch.SelectedIndex == 1 ? "your_turn" : "demo";
 
         var reply = await RunAsync("Gagal memulai", "start",
-            new { title, folder = _operatorName() ?? "Pelatih", mode, lang = "id-ID" },
+            new { title, folder = _operatorName() is { Length: > 0 } name ? name : "Pelatih", mode, lang = "id-ID" },
             TimeSpan.FromSeconds(15));
         // The session becomes started locally only after the host accepts, using the title that
         // was actually sent.

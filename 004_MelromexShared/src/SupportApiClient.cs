@@ -461,7 +461,8 @@ public sealed class SupportApiClient
 
     private HttpRequestMessage Authed(HttpMethod method, string path)
     {
-        var req = new HttpRequestMessage(method, _base + path);
+        // A path goes under the base; an absolute url (an avatar's may be one) goes as it is.
+        var req = new HttpRequestMessage(method, path.StartsWith('/') ? _base + path : path);
         // With Token null the request goes out unauthenticated rather than failing here.
         if (Token is not null) req.Headers.Add("Authorization", "Bearer " + Token);
         return req;

@@ -91,10 +91,19 @@ public static class FirewallRule
     {
         try
         {
-            // Presence is checked by name only. Exists swallows errors as false, so an unreadable
-            // rule list falls through to an attempt to add.
+            // Presence is checked by name. Exists swallows errors as false, so an unreadable
+            // rule list falls through to an attempt to add; a rule left for another path or port
+            // is pointed at this one.
             if (Exists())
-                return FirewallResult.AlreadyPresent;
+            {
+                dynamic present = Policy()!.Rules.Item(RuleName);
+                if (string.Equals((string)present.ApplicationName, exePath, StringComparison.OrdinalIgnoreCase)
+                    && (string)present.LocalPorts == port.ToString())
+                    return FirewallResult.AlreadyPresent;
+                present.ApplicationName = exePath;
+                present.LocalPorts = port.ToString();
+                return FirewallResult.Added;
+            }
 
             var p = Policy();
             if (p is null)
