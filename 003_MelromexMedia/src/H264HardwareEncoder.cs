@@ -205,8 +205,8 @@ public sealed class H264HardwareEncoder : IDisposable
         int sampleBytes = info.cbSize > 0 ? info.cbSize : Math.Max(256 * 1024, width * height);
 
         // Begin-streaming must come before start-of-stream; both results are ignored.
-        transform.ProcessMessage(unchecked((int)MF.MESSAGE_NOTIFY_BEGIN_STREAMING), IntPtr.Zero);
-        transform.ProcessMessage(unchecked((int)MF.MESSAGE_NOTIFY_START_OF_STREAM), IntPtr.Zero);
+        transform.ProcessMessage(MF.MESSAGE_NOTIFY_BEGIN_STREAMING, IntPtr.Zero);
+        transform.ProcessMessage(MF.MESSAGE_NOTIFY_START_OF_STREAM, IntPtr.Zero);
 
         // Async MFTs return MF_E_TRANSFORM_NEED_MORE_INPUT forever when polled
         // instead of driven by METransformNeedInput/METransformHaveOutput events.
@@ -703,8 +703,8 @@ public sealed class H264HardwareEncoder : IDisposable
         {
             // End of stream and end streaming are sent before the flush, so the transform stops
             // before its queued data is discarded; undrained output is lost.
-            _transform.ProcessMessage(unchecked((int)MF.MESSAGE_NOTIFY_END_OF_STREAM), IntPtr.Zero);
-            _transform.ProcessMessage(unchecked((int)MF.MESSAGE_NOTIFY_END_STREAMING), IntPtr.Zero);
+            _transform.ProcessMessage(MF.MESSAGE_NOTIFY_END_OF_STREAM, IntPtr.Zero);
+            _transform.ProcessMessage(MF.MESSAGE_NOTIFY_END_STREAMING, IntPtr.Zero);
             _transform.ProcessMessage(MF.MESSAGE_COMMAND_FLUSH, IntPtr.Zero);
         }
         catch (COMException) { }
