@@ -36,7 +36,7 @@ namespace WpfAutoUpdater
         private static readonly Lazy<HttpClient> _httpClient = new(() => new HttpClient { Timeout = TimeSpan.FromMinutes(30) });
 
         /// <summary>
-        /// Stable per-install device id, created once and persisted under %LOCALAPPDATA%\Dulu.
+        /// Stable per-install device id, created once and persisted under %LOCALAPPDATA%\Welroria.
         /// Resolved lazily, once per process.
         /// </summary>
         private static readonly Lazy<string> _deviceId = new(ResolveDeviceId);
@@ -146,7 +146,7 @@ namespace WpfAutoUpdater
                 // removed only after it returns.
                 SignatureVerifier.Verify(stagingDir, _publisherKey);
 
-                foreach (var name in new[] { "_manifest.json", "_manifest.sig" })
+                foreach (var name in new[] { SignatureVerifier.ManifestName, SignatureVerifier.SignatureName })
                 {
                     try { File.Delete(Path.Combine(stagingDir, name)); }
                     catch { /* best effort */ }
