@@ -117,7 +117,7 @@ public sealed class SupportApiClient
     /// <summary>Enrolled devices: name, online, client. A failed request throws.
     /// <c>device.personal</c> / <c>device.owner</c> are surfaced for the staff console so a
     /// place a customer laptop is using to get help reads differently from the office
-    /// machines — without them <see cref="DeviceEntry.PersonalOwnerName"/> is always null and
+    /// machines — without them <see cref="DeviceEntry.OwnerName"/> is always null and
     /// the console has nothing to act on.</summary>
     public async Task<List<DeviceEntry>> ListDevicesAsync(CancellationToken ct = default)
     {
