@@ -129,9 +129,7 @@ public partial class MainWindow : Window
             b.SetResourceReference(StyleProperty, "GhostButton");
             AutomationProperties.SetAutomationId(b, $"Session:{s.Key}");
             AutomationProperties.SetName(b, "Session " + s.Label);
-            var session = s;
-            // A per-iteration copy, so each chip's handler focuses its own session.
-            b.Click += (_, _) => OpenSessions.Focus(session);
+            b.Click += (_, _) => OpenSessions.Focus(s);
 
             // Each session chip has its own end button.
             var x = new Button
@@ -144,7 +142,7 @@ public partial class MainWindow : Window
             AutomationProperties.SetAutomationId(x, $"EndSession:{s.Key}");
             AutomationProperties.SetName(x, "End session " + s.Label);
             // Through the viewer's normal close path, so the session is released as usual.
-            x.Click += (_, _) => session.Viewer.Close();
+            x.Click += (_, _) => s.Viewer.Close();
 
             var pair = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             b.Margin = new Thickness(0, 0, 0, 8);

@@ -545,7 +545,7 @@ public sealed class OperatorState
         return new(true, true, "Password changed.");
     }
 
-    // ─────────────────────────── 3. device list ───────────────────────────
+    // ─────────────────────────── device list ───────────────────────────
 
     public IEnumerable<DeviceEntry> VisibleDevices()
     {

@@ -210,7 +210,7 @@ public partial class TrainingWindow : Window
             SessionTitle.IsEnabled = _session.CanStart;
             EndButton.IsEnabled = active && !busy;
 
-            foreach (var control in new System.Windows.UIElement[]
+            foreach (var control in new UIElement[]
                      { ModeSwitch, StepIndex, StepTotal, StepTitle, StepDetail, StepButton,
                        HighlightToggle, HighlightLabel, ClearButton, SayText, SayButton,
                        ChatInput, ChatSend })
